@@ -1,0 +1,113 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Prohodnaya
+{
+    // окно программы и значок в области уведомлений
+    class MainForm : Form
+    {
+        Label info = new Label();
+        TextBox server = new TextBox();
+        Button act = new Button();
+        NotifyIcon tray = new NotifyIcon();
+        bool forGood;
+
+        public MainForm()
+        {
+            Text = "Проходная";
+            ClientSize = new Size(380, 190);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            info.SetBounds(12, 12, 356, 100);
+            server.SetBounds(12, 116, 356, 24);
+            act.SetBounds(12, 146, 356, 32);
+            Controls.AddRange(new Control[] { info, server, act });
+            act.Click += delegate { Act(); };
+
+            tray.Icon = SystemIcons.Application;
+            tray.Text = "Проходная";
+            tray.ContextMenu = new ContextMenu(new MenuItem[] {
+                new MenuItem("Открыть", delegate { ShowMe(); }),
+                new MenuItem("Выход", delegate { Program.Quit(); }) });
+            tray.DoubleClick += delegate { ShowMe(); };
+            tray.Visible = true;
+
+            Timer timer = new Timer { Interval = 1000 };
+            timer.Tick += delegate { ShowState(); };
+            timer.Start();
+            ShowState();
+        }
+
+        void Act()
+        {
+            try
+            {
+                if (App.NeedEnroll) App.Enroll(server.Text.Trim());
+                else if (!App.Cfg.ConsentOk) App.Consent();
+                else if (!App.Usage.OnShift) App.Shift(true);
+                else
+                {
+                    App.Shift(false);
+                    App.Sync();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Не удалось связаться с сервером учёта: " + ex.Message, "Проходная",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            ShowState();
+        }
+
+        void ShowState()
+        {
+            server.Visible = App.NeedEnroll;
+            if (App.NeedEnroll)
+            {
+                info.Text = "Компьютер не подключён к учёту рабочего времени.\nВведите адрес сервера учёта:";
+                act.Text = "Подключить";
+            }
+            else if (!App.Cfg.ConsentOk)
+            {
+                info.Text = "Программа записывает время прихода и ухода и время работы за этим компьютером, "
+                    + "пока смена идёт и сеанс не заблокирован, и передаёт их на сервер учёта.";
+                act.Text = "Согласен";
+            }
+            else
+            {
+                lock (App.Usage)
+                {
+                    Day d = App.Today;
+                    info.Text = "Сегодня, " + DateTime.Now.ToString("dd.MM.yyyy") + "\nприход: " + d.Start + "\nуход: " + d.End
+                        + "\nотработано: " + TimeSpan.FromSeconds(d.Worked);
+                }
+                act.Text = App.Usage.OnShift ? "Закончить смену" : "Начать смену";
+            }
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (!forGood && e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+            base.OnFormClosing(e);
+        }
+
+        public void ShowMe()
+        {
+            Show();
+            WindowState = FormWindowState.Normal;
+            Activate();
+        }
+
+        public void CloseForGood()
+        {
+            forGood = true;
+            tray.Visible = false;
+            Close();
+        }
+    }
+}
