@@ -10,12 +10,11 @@ namespace Prohodnaya
 {
     class Config
     {
-        public string Server = "";
-        public string Token = "";
+        public string Server;
+        public string Token;
         public bool ConsentOk;
     }
 
-    // Start и End — «ЧЧ:мм», Worked — секунды
     class Day
     {
         public string Start = "";
@@ -30,7 +29,7 @@ namespace Prohodnaya
         public Dictionary<string, Day> Days = new Dictionary<string, Day>();
     }
 
-    // настройки, учёт по дням и обмен с сервером; Usage меняется и сохраняется под lock (App.Usage)
+    // Usage меняется и сохраняется под lock (App.Usage)
     static class App
     {
         public static Config Cfg = new Config();
@@ -62,14 +61,13 @@ namespace Prohodnaya
 
         public static void Enroll(string server)
         {
-            if (!server.StartsWith("http://") && !server.StartsWith("https://"))
-                throw new ArgumentException("адрес сервера должен начинаться с http:// или https://");
+            if (!server.StartsWith("http")) throw new ArgumentException("адрес должен начинаться с http://");
             if (!server.EndsWith("/")) server += "/";
             Dictionary<string, object> answer = Post(server + "enroll", new Dictionary<string, object> {
                 { "user", WindowsIdentity.GetCurrent().Name }, { "pc", Environment.MachineName },
                 { "os", Program.OsName() }, { "version", Program.Version } });
             Cfg.Server = server;
-            Cfg.Token = Convert.ToString(answer["token"]);
+            Cfg.Token = (string)answer["token"];
             Store.Save("config.json", Cfg);
         }
 
@@ -111,11 +109,8 @@ namespace Prohodnaya
         {
             while (true)
             {
-                if (!NeedEnroll)
-                {
-                    try { Sync(); }
-                    catch { }
-                }
+                try { if (!NeedEnroll) Sync(); }
+                catch { }
                 Thread.Sleep(60000);
             }
         }
@@ -126,7 +121,7 @@ namespace Prohodnaya
             {
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                wc.Headers[HttpRequestHeader.ContentType] = "application/json";
                 return js.Deserialize<Dictionary<string, object>>(wc.UploadString(url, js.Serialize(body)));
             }
         }

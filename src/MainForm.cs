@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 namespace Prohodnaya
 {
-    // окно программы и значок в области уведомлений
     class MainForm : Form
     {
         Label info = new Label();
@@ -17,8 +16,6 @@ namespace Prohodnaya
         {
             Text = "Проходная";
             ClientSize = new Size(380, 190);
-            FormBorderStyle = FormBorderStyle.FixedSingle;
-            MaximizeBox = false;
             info.SetBounds(12, 12, 356, 100);
             server.SetBounds(12, 116, 356, 24);
             act.SetBounds(12, 146, 356, 32);
@@ -26,16 +23,14 @@ namespace Prohodnaya
             act.Click += delegate { Act(); };
 
             tray.Icon = SystemIcons.Application;
-            tray.Text = "Проходная";
             tray.ContextMenu = new ContextMenu(new MenuItem[] {
                 new MenuItem("Открыть", delegate { ShowMe(); }),
                 new MenuItem("Выход", delegate { Program.Quit(); }) });
             tray.DoubleClick += delegate { ShowMe(); };
             tray.Visible = true;
 
-            Timer timer = new Timer { Interval = 1000 };
+            Timer timer = new Timer { Interval = 1000, Enabled = true };
             timer.Tick += delegate { ShowState(); };
-            timer.Start();
             ShowState();
         }
 
@@ -54,7 +49,7 @@ namespace Prohodnaya
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Не удалось связаться с сервером учёта: " + ex.Message, "Проходная",
+                MessageBox.Show("Ошибка связи с сервером: " + ex.Message, "Проходная",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             ShowState();
@@ -65,13 +60,12 @@ namespace Prohodnaya
             server.Visible = App.NeedEnroll;
             if (App.NeedEnroll)
             {
-                info.Text = "Компьютер не подключён к учёту рабочего времени.\nВведите адрес сервера учёта:";
+                info.Text = "Введите адрес сервера учёта:";
                 act.Text = "Подключить";
             }
             else if (!App.Cfg.ConsentOk)
             {
-                info.Text = "Программа записывает время прихода и ухода и время работы за этим компьютером, "
-                    + "пока смена идёт и сеанс не заблокирован, и передаёт их на сервер учёта.";
+                info.Text = "Учитываются приход, уход и время работы за компьютером; данные уходят на сервер учёта.";
                 act.Text = "Согласен";
             }
             else
@@ -79,7 +73,7 @@ namespace Prohodnaya
                 lock (App.Usage)
                 {
                     Day d = App.Today;
-                    info.Text = "Сегодня, " + DateTime.Now.ToString("dd.MM.yyyy") + "\nприход: " + d.Start + "\nуход: " + d.End
+                    info.Text = "Сегодня\nприход: " + d.Start + "\nуход: " + d.End
                         + "\nотработано: " + TimeSpan.FromSeconds(d.Worked);
                 }
                 act.Text = App.Usage.OnShift ? "Закончить смену" : "Начать смену";

@@ -4,7 +4,7 @@ using System.Net;
 
 namespace Prohodnaya
 {
-    // /selftest [адрес сервера]: строка на проверку, код выхода — число неудачных
+    // код выхода — число неудачных проверок
     static class SelfTest
     {
         public static void Run(string server)
@@ -16,8 +16,8 @@ namespace Prohodnaya
                 File.Delete(Path.Combine(Store.Dir, "selftest.json"));
             });
             Console.WriteLine("ОС: " + Program.OsName() + "; версия программы " + Program.Version);
-            if (string.IsNullOrEmpty(server)) server = App.Cfg.Server;
-            if (string.IsNullOrEmpty(server)) Console.WriteLine("сервер учёта: адрес не задан, компьютер не подключён");
+            server = server ?? App.Cfg.Server;
+            if (string.IsNullOrEmpty(server)) Console.WriteLine("сервер учёта: адрес не задан");
             else failed += Check("сервер учёта " + server, delegate
             {
                 using (WebClient wc = new WebClient()) wc.DownloadString(server);

@@ -4,7 +4,6 @@ using System.Web.Script.Serialization;
 
 namespace Prohodnaya
 {
-    // каталог данных программы и её файлы JSON
     static class Store
     {
         public static string Dir

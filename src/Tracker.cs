@@ -2,7 +2,6 @@ using System.Threading;
 
 namespace Prohodnaya
 {
-    // учёт отработанного времени: раз в секунду
     static class Tracker
     {
         public static volatile bool Locked;
