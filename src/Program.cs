@@ -49,6 +49,7 @@ namespace Prohodnaya
                 if (Install())
                 {
                     single.ReleaseMutex();
+                    single.Close();
                     Process.Start(InstalledPath);
                     return;
                 }
