@@ -1,12 +1,7 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
