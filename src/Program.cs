@@ -22,8 +22,7 @@ namespace Prohodnaya
         [STAThread]
         static void Main(string[] args)
         {
-            bool u = Array.Exists(args, (Predicate<string>)((string a) => a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase)));
-            if (u) { Uninstall(); return; }
+            if (Array.Exists(args, (string a) => a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase))) { Uninstall(); return; }
             if (args.Length > 0 && args[0].Equals("/selftest", StringComparison.OrdinalIgnoreCase))
             {
                 SelfTest.Run(args.Length > 1 ? args[1] : null);
@@ -79,7 +78,7 @@ namespace Prohodnaya
                 }
             }) { IsBackground = true }.Start();
 
-            bool auto = Array.Exists(args, (Predicate<string>)((string a) => a.Equals("/autostart", StringComparison.OrdinalIgnoreCase)));
+            bool auto = Array.Exists(args, (string a) => a.Equals("/autostart", StringComparison.OrdinalIgnoreCase));
             if (auto && !App.NeedEnroll && App.Cfg.ConsentOk)
             {
                 form.Opacity = 0; form.Shown += delegate { form.Hide(); form.Opacity = 1; };
@@ -167,7 +166,7 @@ namespace Prohodnaya
             catch { }
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstKey, false); }
             catch { }
-            foreach (string lnk in new string[2] {
+            foreach (string lnk in new string[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Проходная.lnk"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Проходная.lnk") })
                 try { File.Delete(lnk); }
