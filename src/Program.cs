@@ -143,12 +143,12 @@ namespace Prohodnaya
             try
             {
                 Type t = Type.GetTypeFromProgID("WScript.Shell");
-                dynamic sh = Activator.CreateInstance(t);
-                dynamic d = sh.CreateShortcut(lnk);
-                d.TargetPath = InstalledPath;
-                d.WorkingDirectory = Store.Dir;
-                d.Description = Title;
-                d.Save();
+                dynamic shell = Activator.CreateInstance(t);
+                dynamic shortcut = shell.CreateShortcut(lnk);
+                shortcut.TargetPath = InstalledPath;
+                shortcut.WorkingDirectory = Store.Dir;
+                shortcut.Description = Title;
+                shortcut.Save();
             }
             catch { }
         }
